@@ -58,7 +58,7 @@ namespace TimeAdjustTool.Tests
             foreach (var cmd in memory.Keys.ToList())
             {
                 int len = cmd.Split(' ').Length;
-                if (Key(body.Take(len)) != cmd || body.Length < len)
+                if (Key(body.Take(len)) != cmd)
                 {
                     continue;
                 }
