@@ -10,7 +10,7 @@ namespace TimeAdjustTool
     public static class RadioSch
     {
         /// <summary>
-        /// USB デバイス(VID&amp;PID)ごとの情報
+        /// USB デバイス(無線機)ごとの情報
         /// </summary>
         public class UsbDevice
         {
@@ -64,7 +64,9 @@ namespace TimeAdjustTool
                 }
             }
 
-            // USB デバイスのインスタンス名がシリアル番号、Device Parameters の PortName が COMn
+            // USB デバイスのインスタンス名がシリアル番号(空白は '_' になる)、Device Parameters の PortName が COMn。
+            // 複合デバイスのポートは VID&PID&MI_nn の下にあり、シリアル番号は親デバイスにある
+            var devices = new Dictionary<string, UsbDevice>(StringComparer.OrdinalIgnoreCase);
             using (var usb = OpenKey(Registry.LocalMachine, USB_ENUM_KEY))
             {
                 if (usb == null)
@@ -73,29 +75,61 @@ namespace TimeAdjustTool
                 }
                 foreach (var vidPid in usb.GetSubKeyNames())
                 {
-                    var device = new UsbDevice();
                     using (var vidPidKey = OpenKey(usb, vidPid))
                     {
-                        foreach (var serial in vidPidKey?.GetSubKeyNames() ?? new string[0])
+                        foreach (var instance in vidPidKey?.GetSubKeyNames() ?? new string[0])
                         {
-                            using (var param = OpenKey(vidPidKey, serial + @"\Device Parameters"))
+                            using (var param = OpenKey(vidPidKey, instance + @"\Device Parameters"))
                             {
                                 var portName = param?.GetValue("PortName") as string;
                                 if ((portName != null) && presentPorts.Contains(portName)
                                     && portName.StartsWith("COM", StringComparison.OrdinalIgnoreCase)
-                                    && int.TryParse(portName.Substring(3), out int portNumber))
+                                    && int.TryParse(portName.Substring(3), out int portNumber)
+                                    && (GetSerial(usb, vidPid, instance) is string serial))
                                 {
+                                    // 同じ無線機のポートは 1 つの UsbDevice にまとめる
+                                    if (!devices.TryGetValue(serial, out var device))
+                                    {
+                                        device = new UsbDevice();
+                                        devices.Add(serial, device);
+                                        info.Add(device);
+                                    }
                                     device.comData.Add(new ComData { serial = serial, portNumber = portNumber });
                                 }
                             }
                         }
                     }
-                    if (device.comData.Count > 0)
+                }
+            }
+        }
+
+        /// <summary>
+        /// ポートのインスタンス名から USB デバイスのシリアル番号を求める。見つからなければ null
+        /// </summary>
+        private static string GetSerial(RegistryKey usb, string vidPid, string instance)
+        {
+            var mi = vidPid.IndexOf("&MI_", StringComparison.OrdinalIgnoreCase);
+            if (mi < 0)
+            {
+                return instance.Replace('_', ' ');
+            }
+
+            // 複合デバイスのインターフェース: インスタンス名は親デバイスの ParentIdPrefix で始まる
+            using (var parent = OpenKey(usb, vidPid.Substring(0, mi)))
+            {
+                foreach (var serial in parent?.GetSubKeyNames() ?? new string[0])
+                {
+                    using (var serialKey = OpenKey(parent, serial))
                     {
-                        info.Add(device);
+                        if ((serialKey?.GetValue("ParentIdPrefix") is string prefix)
+                            && instance.StartsWith(prefix + "&", StringComparison.OrdinalIgnoreCase))
+                        {
+                            return serial.Replace('_', ' ');
+                        }
                     }
                 }
             }
+            return null;
         }
 
         /// <summary>
