@@ -107,9 +107,13 @@ namespace TimeAdjustTool
             foreach (var fnt in Fonts.SystemFontFamilies)
             {
                 // The key is the family name in the current culture's language, or the font source
-                // if there is none. Two fonts with the same key make Add throw.
+                // if there is none. Of two fonts with the same key, the first one is kept.
                 string k = fnt.FamilyNames.FirstOrDefault(o => o.Key == systemLang).Value ?? fnt.Source;
-                App.FontDictionary.Add(k, fnt);  // 同じキーがあると落ちる
+                if (App.FontDictionary.ContainsKey(k))
+                {
+                    continue;
+                }
+                App.FontDictionary.Add(k, fnt);
                 App.FontNameList.Add(k);
             }
         }
