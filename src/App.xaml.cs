@@ -138,7 +138,7 @@ namespace TimeAdjustTool
                 Language = lang;
                 Settings.Language = Language.ToString();
                 var dicSet = new ResourceDictionary { Source = new Uri("/Resources/" + lang.ToString() + ".xaml", UriKind.Relative) };
-                Application.Current.Resources.MergedDictionaries[0] = dicSet as ResourceDictionary;
+                Application.Current.Resources.MergedDictionaries[0] = dicSet;
             }
         }
 

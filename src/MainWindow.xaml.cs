@@ -348,9 +348,7 @@ namespace TimeAdjustTool {
             // The pattern is not anchored, so any input holding one letter or digit passes.
             // Letters outside hex, such as "G", get through here and are rejected when the value
             // is parsed on lost focus or run.
-            var s = e.Text;
-            var result = r.IsMatch(s);
-            e.Handled = !result;
+            e.Handled = !r.IsMatch(e.Text);
         }
 
         /// <summary>
@@ -655,10 +653,7 @@ namespace TimeAdjustTool {
 
 
                 // USBデバイス存在チェック
-                foreach(var (deviceDisplay, value) in mUsbDeviceList) {
-                    //USBデバイス
-                    var device = value;
-
+                foreach(var (deviceDisplay, device) in mUsbDeviceList) {
                     // The argument is compared with the display strings in "serial COM=n" form.
                     // The first device whose string contains it is used.
                     if(deviceDisplay.Contains(radioModelIn) == true) {
@@ -842,13 +837,8 @@ namespace TimeAdjustTool {
             if(string.IsNullOrWhiteSpace(selectStr) == false) {
 
                 // 選択した機種を取得
-                foreach(var (deviceDisplay, value) in mUsbDeviceList) {
-                    // 表示用文字列
-                    var deviceDisplayStr = deviceDisplay;
-                    //USBデバイス
-                    var device = value;
-
-                    if(selectStr.Equals(deviceDisplayStr) == true) {
+                foreach(var (deviceDisplay, device) in mUsbDeviceList) {
+                    if(selectStr.Equals(deviceDisplay) == true) {
                         // デバイス取得
                         mSelectDevice = device;
                         break;

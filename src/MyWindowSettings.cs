@@ -50,11 +50,9 @@ namespace TimeAdjustTool
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(WINDOWPLACEMENT));
                     serializer.Serialize(writer, Placement);
-                    byte[] b = ms.ToArray();
                     // The bytes are decoded as UTF-8 because the writer was created with UTF-8;
                     // Reload encodes them back the same way.
-                    string s = System.Text.Encoding.UTF8.GetString(b);
-                    App.Settings.WindowSettings = s;
+                    App.Settings.WindowSettings = Encoding.UTF8.GetString(ms.ToArray());
                 }
             }
             catch (Exception)

@@ -89,7 +89,7 @@ namespace TimeAdjustTool
             var hwnd = new WindowInteropHelper(this).Handle;
 
             var value = GetWindowLong(hwnd, GWL_STYLE);
-            SetWindowLong(hwnd, GWL_STYLE, (int)(value & ~WS_SYSMENU));
+            SetWindowLong(hwnd, GWL_STYLE, value & ~WS_SYSMENU);
 
             labelRemain.Visibility = Visibility.Hidden;
         }
