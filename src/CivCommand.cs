@@ -17,7 +17,11 @@ namespace TimeAdjustTool
         private const byte OK_CODE = 0xFB;
         private const byte NG_CODE = 0xFA;
         private const byte COLLISION_CODE = 0xFC;
-        private const byte BROADCAST_ADDRESS = 0x00;
+
+        /// <summary>
+        /// ブロードキャストアドレス
+        /// </summary>
+        public const byte BROADCAST_ADDRESS = 0x00;
 
         /// <summary>
         /// コントローラー(PC)のアドレス

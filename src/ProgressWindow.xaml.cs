@@ -189,9 +189,9 @@ namespace TimeAdjustTool
                                     {
                                         serialPortManager.SetBaudRate(baud);
                                         // A manual address is used only if it is in the range
-                                        // 1..223; anything else falls back to the broadcast and
+                                        // 0x01..0xDF; anything else falls back to the broadcast and
                                         // model-ID search.
-                                        if ((manualCivAddress != null) && (1 <= manualCivAddress) && (manualCivAddress <= 223))
+                                        if ((manualCivAddress != null) && (1 <= manualCivAddress) && (manualCivAddress <= 0xDF))
                                         {
                                             // 手動で設定されたアドレスが存在したらそれを使用
                                             ret = Command.GetModelInfo(civCommand, manualCivAddress.Value, baud == 300 ? 800 : 0);
@@ -208,7 +208,7 @@ namespace TimeAdjustTool
                                         else
                                         {
                                             // BROADCASTアドレスで接続する
-                                            ret = Command.GetModelInfo(civCommand, 0, baud == 300 ? 800 : 0);
+                                            ret = Command.GetModelInfo(civCommand, CivCommand.BROADCAST_ADDRESS, baud == 300 ? 800 : 0);
                                             if ((ret.Response == CivCommand.Response.Success) || (ret.Response == CivCommand.Response.Failure))
                                             {
                                                 break;
