@@ -61,8 +61,8 @@ namespace TimeAdjustTool {
             public string Serial { get; private set; }
             public int Port { get; private set; }
 
-            public DeviceInfo(Model type, string serial, int port) {
-                Model = type;
+            public DeviceInfo(Model model, string serial, int port) {
+                Model = model;
                 Serial = serial;
                 Port = port;
             }
@@ -164,7 +164,7 @@ namespace TimeAdjustTool {
                     mArgRadioModel = App.CommandLineArgs[0];
 
                     // 整数値化
-                    byte? nv = null;
+                    byte? civAddress = null;
                     string cmdNum = App.CommandLineArgs[1];
                     try {
                         if(cmdNum.Length > 0) {
@@ -179,9 +179,9 @@ namespace TimeAdjustTool {
                             }
                             byte[] data = MyExtensionClass.ToBytesFromHexString(cmdNum);
                             // Only 0x01 to 0xDF count as an address. 0x00, 0xE0 to 0xFF, and text
-                            // that is not hex all leave nv null.
+                            // that is not hex all leave civAddress null.
                             if((data.Length > 0) && ((1 <= data[0]) && (data[0] <= 0xDF))) {
-                                nv = data[0];
+                                civAddress = data[0];
                             }
                         }
                     }
@@ -194,7 +194,7 @@ namespace TimeAdjustTool {
 
                     // A null value here means the address is detected automatically. A bad second
                     // argument therefore falls back to auto mode instead of stopping the run.
-                    mArgCivAddress = nv;
+                    mArgCivAddress = civAddress;
                 }
 
                 // In unattended mode the window stays hidden. Only the progress window and the
@@ -419,14 +419,14 @@ namespace TimeAdjustTool {
                     args = "\"" + mSelectDevice.Serial + "\"";
                 }
                 try {
-                    var filenameB = modelId + " " + App.GetCurrentResourceDictionaryString("ShortcutName");
-                    var filename = filenameB;
+                    var filenameBase = modelId + " " + App.GetCurrentResourceDictionaryString("ShortcutName");
+                    var filename = filenameBase;
                     var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), filename + ".lnk");
                     // Existing shortcuts are never overwritten. Names go "X name", then "X name
                     // (2)", "X name (3)" and so on until a free .lnk path is found.
                     var count = 2;
                     while(File.Exists(path)) {
-                        filename = string.Format("{0} ({1})", filenameB, count);
+                        filename = string.Format("{0} ({1})", filenameBase, count);
                         path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), filename + ".lnk");
                         ++count;
                     }
@@ -575,7 +575,7 @@ namespace TimeAdjustTool {
                             MyMessageBox.WarningMessageBox(strId);
                             break;
                         case DialogType.Information:
-                            MyMessageBox.InformationgMessageBox(strId);
+                            MyMessageBox.InformationMessageBox(strId);
                             break;
                         case DialogType.Custom: {
                                 var successFlag = false;

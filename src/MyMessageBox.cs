@@ -34,7 +34,7 @@ namespace TimeAdjustTool
         /// <summary>
         /// 情報
         /// </summary>
-        public static DialogResult InformationgMessageBox(string id)
+        public static DialogResult InformationMessageBox(string id)
         {
             return Show(id, MessageBoxIcon.Information);
         }

@@ -393,14 +393,14 @@ namespace TimeAdjustTool
                         if (isSetupSuccess && (!isCancel) && serialPortManager.IsOpen())
                         {
                             CivCommand.Response ret = CivCommand.Response.Failure;
-                            long msecOld = 0;
+                            long secOld = 0;
                             isSetupSuccess = false;
                             // Up to two attempts, each aimed at the next minute boundary.
                             for(int i = 0; i < 2; ++i)
                             {
                                 ret = CivCommand.Response.Failure;
                                 // Send length is the date command length plus 5 and 3 extra bytes.
-                                DateTime dt2 = GetNextDate(baudRate, connectModel.CmdDate.Length + 5 + 3);
+                                DateTime dt2 = GetNextMinute(baudRate, connectModel.CmdDate.Length + 5 + 3);
 
                                 // 日付が変わる時刻は避ける
                                 DateTime dt3 = dt2.AddSeconds(1);
@@ -446,17 +446,17 @@ namespace TimeAdjustTool
                                         }
 
                                         // 残り何秒表示を行う
-                                        long msecRemain =  diff / 1000 + 1;
-                                        if (msecOld != msecRemain)
+                                        long secRemain = diff / 1000 + 1;
+                                        if (secOld != secRemain)
                                         {
-                                            msecOld = msecRemain;
+                                            secOld = secRemain;
 
                                             this.Dispatcher.Invoke(() =>
                                             {
-                                                labelRemain.Content = App.GetCurrentResourceDictionaryString("ProgressRemain").Replace("{remain}", string.Format("{0}", msecRemain));
+                                                labelRemain.Content = App.GetCurrentResourceDictionaryString("ProgressRemain").Replace("{remain}", string.Format("{0}", secRemain));
                                             });
                                         }
-                                        if (msecRemain > 1)
+                                        if (secRemain > 1)
                                         {
                                             System.Threading.Thread.Sleep(10);
                                         }
@@ -603,7 +603,7 @@ namespace TimeAdjustTool
         /// baud, scaled by 9600/baud. Example: len 16 at 9600 gives 16.64 ms, so the send starts at
         /// :59.983 and finishes at the minute. At 300 baud the same length takes about 532 ms.
         /// </summary>
-        DateTime GetNextDate(int BaudRate, int len)
+        DateTime GetNextMinute(int BaudRate, int len)
         {
             double diff = 1.04 * len * (9600.0 / BaudRate);
             DateTime dt = DateTime.Now;
