@@ -38,18 +38,14 @@ namespace TimeAdjustTool {
         private readonly bool isArgument;
 
         /// <summary>
-        /// null: コマンドライン引数無し.
-        /// </summary>
-        /// <summary>
         /// コマンドライン引数時の機種情報.
+        /// null: コマンドライン引数無し.
         /// </summary>
         private string mArgRadioModel;
 
         /// <summary>
-        /// null: 自動取得
-        /// </summary>
-        /// <summary>
         /// コマンドライン引数時のCI-V Address.
+        /// null: 自動取得
         /// </summary>
         private byte? mArgCivAddress;
 
